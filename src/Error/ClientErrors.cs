@@ -13,6 +13,7 @@ namespace Ixvevo.Bridge.Client.Error
         /// Zero is the only success status; every non-zero value counts as a failure.
         /// </summary>
         public const int HpHsaSuccess = 0;
+        public const int NoError = HpHsaSuccess;
 
         // RPC Error Code strings
         public static int NullParameter = ErrorParser.ClientApplicationErrorCode(1);
