@@ -717,12 +717,13 @@ namespace Ixvevo.Bridge.Client
                 // Evaluate result
                 if (error == ClientErrors.NoError)
                 {
-                    // Marshal return string (if any).
+                    // The slot holds the address of the native reply string: copy the string,
+                    // then free it. The slot itself is freed in the finally block.
                     if (pOutMessage != IntPtr.Zero)
                     {
-                        outMessage = Marshal.PtrToStringUni(pOutMessage);
-                        NativeMethods.RpcUserFreeMem(pOutMessage);
-                        pOutMessage = IntPtr.Zero;
+                        IntPtr pMessage = (IntPtr)Marshal.PtrToStructure(pOutMessage, typeof(IntPtr));
+                        outMessage = Marshal.PtrToStringUni(pMessage);
+                        NativeMethods.RpcUserFreeMem(pMessage);
                     }
 
                     // Marshal binary out data if present.
@@ -747,16 +748,16 @@ namespace Ixvevo.Bridge.Client
                 error = ClientErrors.ExceptionMakingNativeCall;
                 Logger.Error(ClientErrors.Errors[ClientErrors.ExceptionMakingNativeCall] + " - " + ex.Message);
                 // On exception, native may have returned allocated memory; release it
-                if (pOutMessage != IntPtr.Zero)
-                {
-                    NativeMethods.RpcUserFreeMem(pOutMessage);
-                    pOutMessage = IntPtr.Zero;
-                }
                 if (pOutDataPtr != IntPtr.Zero)
                 {
                     NativeMethods.RpcUserFreeMem(pOutDataPtr);
                     pOutDataPtr = IntPtr.Zero;
                 }
+            }
+            finally
+            {
+                // Free the slot allocated for the reply string's address
+                Marshal.FreeHGlobal(pOutMessage);
             }
             return error;
         }
