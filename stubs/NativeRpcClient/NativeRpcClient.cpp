@@ -14,6 +14,8 @@
 typedef void (*CommandCallback)(const char16_t* data);
 typedef void (*CommandDataCallback)(const void* data, unsigned size);
 
+extern "C" void* RpcUserAllocMem(unsigned size);
+
 namespace
 {
     const int kSuccess = 0;
@@ -84,7 +86,7 @@ namespace
 
     void* Copy(const void* data, size_t size)
     {
-        void* block = std::malloc(size == 0 ? 1 : size);
+        void* block = RpcUserAllocMem(static_cast<unsigned>(size));
         if (block != nullptr && size > 0)
         {
             std::memcpy(block, data, size);
