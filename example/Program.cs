@@ -26,6 +26,11 @@ namespace Ixvevo.Bridge.Client.Example
             string service = args[1], message = args[2];
 
             RpcClient client = RpcClient.GetClientForEndpoint(args[0]);
+            if (client == null)
+            {
+                Console.Error.WriteLine("no client is given for an empty endpoint name");
+                return 2;
+            }
             if (Report("OpenConnection", client.OpenConnection(out ServerInfo info)))
             {
                 Console.WriteLine($"  server version: {info?.ServerVersion}");
