@@ -203,15 +203,15 @@ namespace Ixvevo.Bridge.Client
         // Instanced for the given endpoint
         public static RpcClient GetClientForEndpoint(string rpcEndpoint)
         {
-            // One shared client per endpoint name. Under a race GetOrAdd may build more than one
-            // RpcClient, but only one is stored and returned to every caller. Null or empty names
-            // yield null rather than an entry.
-            return string.IsNullOrEmpty(rpcEndpoint) ? null : clients.GetOrAdd(rpcEndpoint, (string ep) => new RpcClient(ep));
+            // One shared client per endpoint name; a disposed one is replaced by a new client.
+            // Under a race more than one RpcClient may be built, but only one is stored and
+            // returned to every caller. Null or empty names yield null rather than an entry.
+            return string.IsNullOrEmpty(rpcEndpoint) ? null : clients.AddOrUpdate(rpcEndpoint, (string ep) => new RpcClient(ep), (string ep, RpcClient c) => c.impl == null ? new RpcClient(ep) : c);
         }
 
         public static RpcClient GetClientForEndpoint(string rpcEndpoint, string id)
         {
-            return string.IsNullOrEmpty(rpcEndpoint) ? null : clients.GetOrAdd(rpcEndpoint, (string ep) => new RpcClient(ep));
+            return string.IsNullOrEmpty(rpcEndpoint) ? null : clients.AddOrUpdate(rpcEndpoint, (string ep) => new RpcClient(ep), (string ep, RpcClient c) => c.impl == null ? new RpcClient(ep) : c);
         }
 
         public static RpcClient GetNewClientForEndpoint(string rpcEndpoint)
@@ -265,7 +265,7 @@ namespace Ixvevo.Bridge.Client
         }
 
         /// <summary>
-        /// Marks the connection free for the pool, closes it and detaches it from this wrapper.
+        /// Closes the connection, marks it free for the pool and detaches it from this wrapper.
         /// Later calls on this wrapper throw, while the pool may hand the same connection to a new
         /// wrapper. A second Dispose does nothing.
         /// </summary>
@@ -273,9 +273,11 @@ namespace Ixvevo.Bridge.Client
         {
             if(impl != null)
             {
-                impl.inUse = false;
                 // close that connection and associated resources
                 impl.CloseConnection();
+                // Marked free only after the close, so the pool never hands out a connection
+                // that this close could still shut under its new owner.
+                impl.inUse = false;
                
                 impl = null;
             }

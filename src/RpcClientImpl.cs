@@ -9,8 +9,9 @@ namespace Ixvevo.Bridge.Client
 {
     /// <summary>
     /// Wraps one native RPC connection to a single endpoint. Open and close are serialized by
-    /// lockObj. The command methods only check connectionOpen under the lock and then make the
-    /// native call outside it, so several commands on one instance can be in flight together.
+    /// lockObj. The command methods only check connectionOpen and read the context handle under
+    /// the lock and then make the native call outside it, so several commands on one instance can
+    /// be in flight together.
     /// </summary>
     internal class RpcClientImpl
     {
@@ -260,14 +261,19 @@ namespace Ixvevo.Bridge.Client
                 return ClientErrors.NullParameter;
             }
 
+            IntPtr contextHandle;
             lock (lockObj)
             {
-                // The lock covers only this check; the native call below runs without holding it.
+                // The lock covers only this check and the handle read, so a close cannot free the
+                // handle block in between; the native call below runs without holding it.
                 if (!connectionOpen)
                 {
                     Logger.Error(ClientErrors.Errors[ClientErrors.ConnectionNotOpen]);
                     return ClientErrors.ConnectionNotOpen;
                 }
+                // ppContextHandle holds the context handle written by the native open; this reads
+                // the handle value out of that block.
+                contextHandle = (IntPtr)Marshal.PtrToStructure(ppContextHandle, typeof(IntPtr));
             }
 
             // Allocate for response
@@ -285,9 +291,6 @@ namespace Ixvevo.Bridge.Client
 
             try
             {
-                // ppContextHandle holds the context handle written by the native open; this reads
-                // the handle value out of that block.
-                IntPtr contextHandle = (IntPtr)Marshal.PtrToStructure(ppContextHandle, typeof(IntPtr));
                 CommandCallback callback = null; // null function pointer in case no callback passed
                 if (cb != null)
                 {
@@ -331,7 +334,7 @@ namespace Ixvevo.Bridge.Client
             catch (Exception ex)
             {
                 // Any managed exception around the native call, for example while reading the
-                // handle block, is mapped to this code, and response stays null.
+                // reply, is mapped to this code, and response stays null.
                 error = ClientErrors.ExceptionMakingNativeCall;
                 Logger.Error(ClientErrors.Errors[ClientErrors.ExceptionMakingNativeCall] + " - " + ex.Message);
             }
@@ -387,6 +390,7 @@ namespace Ixvevo.Bridge.Client
                 return ClientErrors.NullParameter;
             }
 
+            IntPtr contextHandle;
             lock (lockObj)
             {
                 if (!connectionOpen)
@@ -394,11 +398,11 @@ namespace Ixvevo.Bridge.Client
                     Logger.Error(ClientErrors.Errors[ClientErrors.ConnectionNotOpen]);
                     return ClientErrors.ConnectionNotOpen;
                 }
+                contextHandle = (IntPtr)Marshal.PtrToStructure(ppContextHandle, typeof(IntPtr));
             }
 
             try
             {
-                IntPtr contextHandle = (IntPtr)Marshal.PtrToStructure(ppContextHandle, typeof(IntPtr));
                 CommandCallback callback = null; // null function pointer in case no callback passed
                 if (cb != null)
                 {
@@ -488,6 +492,7 @@ namespace Ixvevo.Bridge.Client
                 return ClientErrors.NullParameter;
             }
 
+            IntPtr contextHandle;
             lock (lockObj)
             {
                 if (!connectionOpen)
@@ -495,6 +500,7 @@ namespace Ixvevo.Bridge.Client
                     Logger.Error(ClientErrors.Errors[ClientErrors.ConnectionNotOpen]);
                     return ClientErrors.ConnectionNotOpen;
                 }
+                contextHandle = (IntPtr)Marshal.PtrToStructure(ppContextHandle, typeof(IntPtr));
             }
 
             IntPtr ptrOut = IntPtr.Zero;
@@ -502,7 +508,6 @@ namespace Ixvevo.Bridge.Client
             try
             {
 
-                IntPtr contextHandle = (IntPtr)Marshal.PtrToStructure(ppContextHandle, typeof(IntPtr));
                 CommandCallback callback = null; // null function pointer in case no callback passed
                 if (cb != null)
                 {
@@ -614,6 +619,7 @@ namespace Ixvevo.Bridge.Client
                 return ClientErrors.NullParameter;
             }
 
+            IntPtr contextHandle;
             lock (lockObj)
             {
                 if (!connectionOpen)
@@ -621,6 +627,8 @@ namespace Ixvevo.Bridge.Client
                     Logger.Error(ClientErrors.Errors[ClientErrors.ConnectionNotOpen]);
                     return ClientErrors.ConnectionNotOpen;
                 }
+                // context handle established by OpenRpcConnection
+                contextHandle = (IntPtr)Marshal.PtrToStructure(ppContextHandle, typeof(IntPtr));
             }
 
             // Local handles and wrappers
@@ -634,9 +642,6 @@ namespace Ixvevo.Bridge.Client
 
             try
             {
-                // context handle established by OpenRpcConnection
-                IntPtr contextHandle = (IntPtr)Marshal.PtrToStructure(ppContextHandle, typeof(IntPtr));
-
                 // Allocate memory area where return message pointer will be stored
                 pOutMessage = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(IntPtr)));
 
@@ -793,6 +798,7 @@ namespace Ixvevo.Bridge.Client
                 return ClientErrors.NullParameter;
             }
 
+            IntPtr contextHandle;
             lock (lockObj)
             {
                 if (!connectionOpen)
@@ -800,6 +806,7 @@ namespace Ixvevo.Bridge.Client
                     Logger.Error(ClientErrors.Errors[ClientErrors.ConnectionNotOpen]);
                     return ClientErrors.ConnectionNotOpen;
                 }
+                contextHandle = (IntPtr)Marshal.PtrToStructure(ppContextHandle, typeof(IntPtr));
             }
 
             IntPtr pOutData = IntPtr.Zero;
@@ -807,8 +814,6 @@ namespace Ixvevo.Bridge.Client
 
             try
             {
-                IntPtr contextHandle = (IntPtr)Marshal.PtrToStructure(ppContextHandle, typeof(IntPtr));
-
                 // Progress callback wrapper
                 CommandCallback callbackWrapper = null;
                 if (progressCb != null)

@@ -31,7 +31,7 @@ namespace Ixvevo.Bridge.Client
         private readonly RpcClientImpl _router;
         /// <summary>
         /// Maps a service name to its endpoint. It is filled from router replies and cleared only
-        /// by Dispose.
+        /// by Dispose; a failed lookup is not kept.
         /// </summary>
         private readonly ConcurrentDictionary<string, string> _srv2endpoint;
         /// <summary>
@@ -271,13 +271,16 @@ namespace Ixvevo.Bridge.Client
             string endpoint = _srv2endpoint.GetOrAdd(serviceProvider, (svc) =>
             {
                 // Whatever this returns, null or empty included, is stored in the map. A service
-                // that fails to resolve therefore keeps returning UnknownService until Dispose
-                // clears the map.
+                // that fails to resolve is removed again below, so the next call asks the router
+                // once more.
                 return GetEndpointByServiceThreadSafe(svc);
             });
 
             if (string.IsNullOrEmpty(endpoint))
+            {
+                _srv2endpoint.TryRemove(new KeyValuePair<string, string>(serviceProvider, endpoint));
                 return ClientErrors.UnknownService;
+            }
 
             // Get appropriate client instance
             var client = GetOrCreateClientForEndpoint(endpoint);
@@ -325,7 +328,10 @@ namespace Ixvevo.Bridge.Client
             });
 
             if (string.IsNullOrEmpty(endpoint))
+            {
+                _srv2endpoint.TryRemove(new KeyValuePair<string, string>(serviceProvider, endpoint));
                 return ClientErrors.UnknownService;
+            }
 
             // Get appropriate client instance
             var client = GetOrCreateClientForEndpoint(endpoint);

@@ -40,9 +40,11 @@ namespace Ixvevo.Bridge.Client.Error
             switch (ErrorParser.GetErrorOrigin(status))
             {
                 case ErrorOrigin.Client:
-                    // Client codes never use the text in ClientErrors.Errors here, so they always
-                    // map to the generic message.
-                    message = UnknownApplicationError;
+                    // Client codes take their text from ClientErrors.Errors.
+                    if (!ClientErrors.Errors.TryGetValue(status, out message))
+                    {
+                        message = UnknownApplicationError;
+                    }
                     break;
                 case ErrorOrigin.Service:
                     // Only service-origin codes are looked up in the constructor's dictionary.
@@ -52,8 +54,6 @@ namespace Ixvevo.Bridge.Client.Error
                     }
                     break;
                 case ErrorOrigin.ServiceHost:
-                    // A key found with a null value returns null; HPServiceHostNotReady is such a
-                    // key.
                     if (!ServiceHostErrors.Errors.TryGetValue(status, out message))
                     {
                         message = UnknownApplicationError;

@@ -31,6 +31,7 @@ namespace Ixvevo.Bridge.Client.Tests
         [InlineData(0x20000001, "service one")]
         [InlineData(0x20000002, RpcErrorHelper.UnknownApplicationError)]
         [InlineData(0x60000005, "The specified service module name is invalid")]
+        [InlineData(0x60000002, "Service host is not ready")]
         [InlineData(1722, RpcErrorHelper.SystemError)]
         [InlineData(0, RpcErrorHelper.Success)]
         public void GetMessageForStatus_FollowsTheOrigin(int status, string expected)

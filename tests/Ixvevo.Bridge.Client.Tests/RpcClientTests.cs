@@ -33,6 +33,8 @@ namespace Ixvevo.Bridge.Client.Tests
             Assert.Equal(0, client.CloseConnection());
             Assert.Equal(ClientErrors.ConnectionNotOpen, client.ExecuteCommand("SysInfo", 1, "{}", out reply));
             Assert.Null(reply);
+            client.Dispose();
+            Assert.Equal(0, RpcClient.GetClientForEndpoint(RpcClient.SysInfoEndpoint).OpenConnection());
         }
 
         [Fact]
