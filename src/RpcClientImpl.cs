@@ -155,9 +155,9 @@ namespace Ixvevo.Bridge.Client
         {
             // Reports RpcServerInfo as it stands after the call, which may be null or a value left
             // over from an earlier open.
-            int retbal = OpenConnection();
+            int error = OpenConnection();
             serverInfo = RpcServerInfo;
-            return retbal;
+            return error;
         }
         /// <summary>
         /// OpenConnection - Function to enable the use of the RpcClient. Function must
@@ -179,9 +179,9 @@ namespace Ixvevo.Bridge.Client
             // Set before opening so it is the id sent to the native open. If the connection is
             // already open, the new id is stored but not sent until a close and reopen.
             this.clientId = clientId;
-            int retbal = OpenConnection();
+            int error = OpenConnection();
             serverInfo = RpcServerInfo;
-            return retbal;
+            return error;
         }
 
 
@@ -318,13 +318,11 @@ namespace Ixvevo.Bridge.Client
                 // Evaluate response
                 if (error == ClientErrors.NoError)
                 {
-                    IntPtr tresponse = default(IntPtr);
-
                     // The reply is copied into a managed string first and the native string is
                     // freed afterwards; the pointer is no longer valid once freed.
-                    tresponse = (IntPtr)Marshal.PtrToStructure(pResponse, typeof(IntPtr));
-                    response = Marshal.PtrToStringUni(tresponse);
-                    NativeMethods.RpcUserFreeMem(tresponse);
+                    IntPtr pMessage = (IntPtr)Marshal.PtrToStructure(pResponse, typeof(IntPtr));
+                    response = Marshal.PtrToStringUni(pMessage);
+                    NativeMethods.RpcUserFreeMem(pMessage);
                 }
                 else
                 {
