@@ -86,7 +86,7 @@ namespace Ixvevo.Bridge.Client
             => Impl().ExecuteCommand(serviceProvider, command, message, cb, out response);
 
         public int ExecuteCommand(string serviceProvider, uint command, string message, out string response)
-            => ExecuteCommand(serviceProvider, command, message, (RpcProgressCallback)null, out response);
+            => ExecuteCommand(serviceProvider, command, message, null, out response);
 
         public async Task<RpcClientBinaryResult> ExecuteCommandBinaryAsync(string serviceProvider, uint command, RawBuffer inBuf, RpcProgressCallback cb) 
         {
@@ -118,7 +118,7 @@ namespace Ixvevo.Bridge.Client
             => Impl().ExecuteCommandBinary(serviceProvider, command, inBuf, cb, out response);
 
         public int ExecuteCommandBinary(string serviceProvider, uint command, RawBuffer inBuf, out RawBuffer response)
-            => ExecuteCommandBinary(serviceProvider, command, inBuf, (RpcProgressCallback)null, out response);
+            => ExecuteCommandBinary(serviceProvider, command, inBuf, null, out response);
 
         public async Task<RpcClientBinaryArrayResult> ExecuteCommandBinaryAsync(string serviceProvider, uint command, byte[] inBuf, RpcProgressCallback cb)
         {

@@ -132,7 +132,7 @@ namespace Ixvevo.Bridge.Client
             string endpoint = string.Empty;
             // JsonConvert.ToString quotes and escapes the name, so a name such as a"b is sent as
             // "a\"b" and the message stays valid JSON.
-            if (_router.ExecuteCommand("RouterService", (uint)0x10, "{\"svcProvider\":" + Newtonsoft.Json.JsonConvert.ToString(serviceProvider) + "}", null, out endpoint) == ClientErrors.NoError)
+            if (_router.ExecuteCommand("RouterService", 0x10, "{\"svcProvider\":" + Newtonsoft.Json.JsonConvert.ToString(serviceProvider) + "}", null, out endpoint) == ClientErrors.NoError)
             {
                 // When the router call fails, ExecuteCommand leaves endpoint null, and that null
                 // is what this method returns.

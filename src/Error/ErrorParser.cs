@@ -171,7 +171,7 @@ namespace Ixvevo.Bridge.Client.Error
             {
                 // For example, err 6 with mask 0x60000000 gives 0x60000006; the cast back to int
                 // is negative when the mask is 0xA0000000.
-                return (int)((uint)mask | ((uint)err & HsaReservedBitMask));
+                return (int)(mask | ((uint)err & HsaReservedBitMask));
             }
             // Zero passes through unchanged, so success never gains origin bits.
             return err;
