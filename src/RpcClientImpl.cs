@@ -23,12 +23,12 @@ namespace Ixvevo.Bridge.Client
         private static readonly Lazy<Dictionary<string, IHsaEventSource>> loggers =
             new Lazy<Dictionary<string, IHsaEventSource>>(() => new Dictionary<string, IHsaEventSource>
             {
-                { "HPSysInfoRpcEndpoint", SystemInformationEventSource.Log },
-                { "HPAppHelperRpcEndpoint", ApplicationHelperEventSource.Log },
-                { "HPNetworkRpcEndpoint", NetworkEventSource.Log },
-                { "HPOmenRpcEndpoint", OmenEventSource.Log },
-                { "HPDiagnosticsRpcEndpoint", DiagnosticsEventSource.Log },
-                { "HPPerfAdvisorRpcEndpoint", PerfAdvisorEventSource.Log },
+                { RpcClient.SysInfoEndpoint, SystemInformationEventSource.Log },
+                { RpcClient.AppHelperEndpoint, ApplicationHelperEventSource.Log },
+                { RpcClient.NetworkEndpoint, NetworkEventSource.Log },
+                { RpcClient.OmenEndpoint, OmenEventSource.Log },
+                { RpcClient.DiagnosticsEndpoint, DiagnosticsEventSource.Log },
+                { RpcClient.PerfAdvisorEndpoint, PerfAdvisorEventSource.Log },
             });
 
 
@@ -57,7 +57,7 @@ namespace Ixvevo.Bridge.Client
             inUse = false;
             // Endpoints not in the map fall back to the system-information logger, so Logger is
             // never null. The router endpoint used by RpcClientODF is one such case.
-            Logger = loggers.Value.ContainsKey(endpoint) ? loggers.Value[endpoint] : loggers.Value["HPSysInfoRpcEndpoint"];
+            Logger = loggers.Value.ContainsKey(endpoint) ? loggers.Value[endpoint] : loggers.Value[RpcClient.SysInfoEndpoint];
             // Default client id for the overloads that take none. The overload with a clientId
             // replaces it before opening, and the new value stays for later reopens.
             clientId = "debug";

@@ -64,7 +64,7 @@ namespace Ixvevo.Bridge.Client
         /// </summary>
         private RpcClientODF()
         {
-            _router = new RpcClientImpl("HPDeviceFrameworkRpcEndpoint");
+            _router = new RpcClientImpl(RpcClient.DeviceFrameworkEndpoint);
             _srv2endpoint = new ConcurrentDictionary<string, string>();
             _endpoint2client = new ConcurrentDictionary<string, RpcClientImpl>();
         }

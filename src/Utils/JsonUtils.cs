@@ -18,7 +18,7 @@ namespace Ixvevo.Bridge.Client.Utils
         /// <param name="methodName">Method name (for logging)</param>
         /// <param name="result">Result value </param>
         /// <param name="resultJsonName">Json key name for message object value</param>
-        public static T GetResultFromResponse<T>(IHsaEventSource eventSource, string methodName, RpcClientResult result, string resultJsonName = "result")
+        public static T GetResultFromResponse<T>(IHsaEventSource eventSource, string methodName, RpcClientResult result, string resultJsonName = RpcClientConstants.ResultJsonName)
         {
             // The helper is built with the client error table, so a null eventSource makes this
             // constructor throw before any parsing is attempted.

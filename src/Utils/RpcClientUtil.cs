@@ -97,7 +97,7 @@ namespace Ixvevo.Bridge.Client.Utils
         {
             // Defaults the JSON key to "result", matching the default in
             // JsonUtils.GetResultFromResponse.
-            return await RunCustomCapabilityCommandAsync<T>(client, utilHelper, logger, serviceName, message, command, "result");
+            return await RunCustomCapabilityCommandAsync<T>(client, utilHelper, logger, serviceName, message, command, RpcClientConstants.ResultJsonName);
         }
     }
 }
