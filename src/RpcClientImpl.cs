@@ -609,7 +609,7 @@ namespace Ixvevo.Bridge.Client
             outBuf = new RawBuffer();
             int error = ClientErrors.NoError;
 
-            // --- Input validation (keep consistent with existing behavior) ---
+            // Input validation
             if (string.IsNullOrEmpty(serviceProvider) || message == null)
             {
                 // As with ExecuteCommand, an empty message passes and a null one fails.

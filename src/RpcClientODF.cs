@@ -421,7 +421,7 @@ namespace Ixvevo.Bridge.Client
             {
                 try
                 {
-                    // STEP 1: Mark all associated clients as not in use
+                    // Mark all associated clients as not in use
                     foreach (var kvp in _endpoint2client)
                     {
                         if (kvp.Value != null)
@@ -432,19 +432,19 @@ namespace Ixvevo.Bridge.Client
                         }
                     }
 
-                    // STEP 2: Clear collections
+                    // Clear collections
                     _endpoint2client.Clear();
 
-                    // STEP 3: Mark router as not in use
+                    // Mark router as not in use
                     if (_router != null)
                     {
                         _router.inUse = false;
                     }
 
-                    // STEP 4: Clear service endpoint mappings
+                    // Clear service endpoint mappings
                     _srv2endpoint.Clear();
 
-                    // STEP 5: Cleanup Client Pool
+                    // Cleanup Client Pool
                     lock (_poolLock)
                     {
                         // The instance is removed from the pool before _inUse is reset, so
